@@ -20,6 +20,20 @@ namespace Solvario.Fivem.Common {
         }
 
         /// <summary>
+        /// Extension form of Json.Parse.
+        /// </summary>
+        public static T Parse<T>(this string json) where T : class {
+            return Json.Parse<T>(json);
+        }
+
+        /// <summary>
+        /// Extension form of Json.Stringify.
+        /// </summary>
+        public static string Stringify(this object data) {
+            return Json.Stringify(data);
+        }
+
+        /// <summary>
         /// Returns Min when In is below it and Max when above, e.g. Clamp(15, 0, 10) gives 10. If
         /// Min exceeds Max, values below Min return Min.
         /// </summary>

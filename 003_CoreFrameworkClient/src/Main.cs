@@ -258,9 +258,9 @@ namespace Core.Framework.Client
             // "no property".
             var characterAsInt = int.TryParse(ownershipId, out var parsedOwnershipId) ? parsedOwnershipId : 0;
 
-            var xPos = data.GetVal("xPos", "0.0");
-            var yPos = data.GetVal("yPos", "0.0");
-            var zPos = data.GetVal("zPos", "0.0");
+            var xPos = data.GetValue("xPos", "0.0");
+            var yPos = data.GetValue("yPos", "0.0");
+            var zPos = data.GetValue("zPos", "0.0");
 
             var xPosInt = float.Parse(xPos);
             var yPosInt = float.Parse(yPos);
@@ -364,12 +364,12 @@ namespace Core.Framework.Client
 
         private CallbackDelegate NUICallback_CreateCharacter(IDictionary<string, object> data, CallbackDelegate result)
         {
-            string firstName = data.GetVal<string>("firstName", null);
-            string lastName = data.GetVal<string>("lastName", null);
-            string gender = data.GetVal<string>("gender", null);
-            string startMoney = data.GetVal<string>("money", "-1");
-            string deptId = data.GetVal("deptId", "-1");
-            string dob = data.GetVal<string>("dob", null);
+            string firstName = data.GetValue<string>("firstName", null);
+            string lastName = data.GetValue<string>("lastName", null);
+            string gender = data.GetValue<string>("gender", null);
+            string startMoney = data.GetValue<string>("money", "-1");
+            string deptId = data.GetValue("deptId", "-1");
+            string dob = data.GetValue<string>("dob", null);
 
             if (string.IsNullOrWhiteSpace(firstName)
                 || string.IsNullOrWhiteSpace(lastName)
@@ -424,13 +424,13 @@ namespace Core.Framework.Client
 
         private CallbackDelegate NUICallback_EditCharacter(IDictionary<string, object> data, CallbackDelegate result)
         {
-            string firstName = data.GetVal<string>("firstName", null);
-            string lastName = data.GetVal<string>("lastName", null);
-            string gender = data.GetVal<string>("gender", null);
-            string deptId = data.GetVal<string>("deptId", "-1");
-            string dob = data.GetVal<string>("dob", null);
+            string firstName = data.GetValue<string>("firstName", null);
+            string lastName = data.GetValue<string>("lastName", null);
+            string gender = data.GetValue<string>("gender", null);
+            string deptId = data.GetValue<string>("deptId", "-1");
+            string dob = data.GetValue<string>("dob", null);
             // No money field is read here, so editing cannot change a character's money.
-            string characterId = data.GetVal<string>("charid", null); // Don't allow them to change money
+            string characterId = data.GetValue<string>("charid", null); // Don't allow them to change money
 
             if (string.IsNullOrWhiteSpace(firstName)
                 || string.IsNullOrWhiteSpace(lastName)
@@ -489,7 +489,7 @@ namespace Core.Framework.Client
 
         private CallbackDelegate NUICallback_DeleteCharacter(IDictionary<string, object> data, CallbackDelegate result)
         {
-            var characterId = data.GetVal<string>("charid", null);
+            var characterId = data.GetValue<string>("charid", null);
             int characterIdInt;
 
             if (characterId != null && int.TryParse(characterId, out characterIdInt))
@@ -515,7 +515,7 @@ namespace Core.Framework.Client
 
         private CallbackDelegate NUI_Get_Ownerships(IDictionary<string, object> data, CallbackDelegate result)
         {
-            var characterId = data.GetVal("charid", "");
+            var characterId = data.GetValue("charid", "");
             // A missing or non-numeric id sends no request and no ownership message; only "ok" is
             // returned.
             if (characterId != null && int.TryParse(characterId, out int intCharId))
@@ -548,8 +548,8 @@ namespace Core.Framework.Client
 
         private CallbackDelegate NUICallback_UpdateSettings(IDictionary<string, object> data, CallbackDelegate result)
         {
-            var cloudTeleporting = data.GetVal<string>("cloud", null);
-            var darkMode = data.GetVal<string>("dark", null);
+            var cloudTeleporting = data.GetValue<string>("cloud", null);
+            var darkMode = data.GetValue<string>("dark", null);
 
             // Settings are saved only when both values are present. A partial update saves
             // nothing.
