@@ -1,0 +1,10 @@
+fx_version 'cerulean'
+game 'gta5'
+
+server_script 'Solvario.Fivem.Core.Framework.Server.net.dll'
+
+files {
+    'Solvario.Fivem.Common.dll',
+    'Solvario.Fivem.Common.Server.dll',
+    'Newtonsoft.Json.dll'
+}
