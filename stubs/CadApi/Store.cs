@@ -1,26 +1,14 @@
-// Stand-in for the CAD web service's data (not the real service): what seed.json holds, kept in memory.
+// Stand-in for the CAD web service's data (not the real service): what seed.json holds, kept in memory. What the
+// scripts read as it is stored uses their own models (Solvario.Fivem.Core.Models).
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using Solvario.Fivem.Core.Models;
 
 namespace CadApi
 {
-    public class Rank
-    {
-        public string RankName { get; set; }
-        public double Salary { get; set; }
-    }
-
-    public class Department
-    {
-        public int DepartmentId { get; set; }
-        public string ShortName { get; set; }
-        public int Type { get; set; }
-        public bool IsInGame { get; set; }
-    }
-
     public class UserDepartment
     {
         public int DepartmentId { get; set; }
@@ -54,51 +42,11 @@ namespace CadApi
         public double CashOnHand { get; set; }
     }
 
-    public class License
-    {
-        public int CharacterId { get; set; }
-        public string LicenseType { get; set; }
-        public DateTime IssuedAt { get; set; }
-        public DateTime? ExpiresAt { get; set; }
-        public string DisplayId { get; set; }
-    }
-
-    public class Coordinate
-    {
-        public float X { get; set; }
-        public float Y { get; set; }
-        public float Z { get; set; }
-        public float Heading { get; set; }
-    }
-
-    public class Address
-    {
-        public int AddressId { get; set; }
-        public Coordinate Coordinate { get; set; }
-    }
-
-    public class Property
-    {
-        public int PropertyId { get; set; }
-        public int AddressId { get; set; }
-        public string PropertyName { get; set; }
-        public Coordinate Coordinate { get; set; }
-        public bool PropertyHasIPL { get; set; }
-        public string PropertyIPL { get; set; }
-    }
-
     public class Ownership
     {
         public int CharacterPropertyId { get; set; }
         public int CharacterId { get; set; }
         public int PropertyId { get; set; }
-    }
-
-    public class Vehicle
-    {
-        public int VehicleId { get; set; }
-        public string LicensePlate { get; set; }
-        public int CharacterId { get; set; }
     }
 
     public class BankAccount
@@ -117,8 +65,8 @@ namespace CadApi
         public List<Department> Departments { get; set; } = new();
         public List<User> Users { get; set; } = new();
         public List<Character> Characters { get; set; } = new();
-        public List<License> Licenses { get; set; } = new();
-        public List<Address> Addresses { get; set; } = new();
+        public List<CharacterLicense> Licenses { get; set; } = new();
+        public List<PropertyAddress> Addresses { get; set; } = new();
         public List<Property> Properties { get; set; } = new();
         public List<Ownership> Ownerships { get; set; } = new();
         public List<Vehicle> Vehicles { get; set; } = new();
