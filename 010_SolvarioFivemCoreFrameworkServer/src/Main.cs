@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using CitizenFX.Core;
+using Solvario.Fivem.Common;
 using Solvario.Fivem.Common.Server;
 using Solvario.Fivem.Core.Framework.Server.Api;
 
@@ -22,6 +24,66 @@ namespace Solvario.Fivem.Core.Framework.Server
             {
                 Debug.WriteLine($"FRAMEWORK: could not get the AOP: {e.Message}");
             }
+        }
+
+        [EventHandler("PD:Server:Framework:GetUserFromId")]
+        internal async void OnGetUserFromId([FromSource] Player player, string guid, List<object> args)
+        {
+            await Answer(player, guid, async () => Json.Stringify(await UserService.GetUserFromLicense(GetSteamId(player, false), GetDiscordId(player, false))));
+        }
+
+        [EventHandler("PD:Client:Framework:CreateCharacter")]
+        internal async void OnCreateCharacter([FromSource] Player player, string guid, List<object> args)
+        {
+            await Answer(player, guid, async () => Json.Stringify(await CharacterService.CreateCharacterAsync(args[0].ToString())));
+        }
+
+        [EventHandler("PD:Client:Framework:UpdateCharacter")]
+        internal async void OnUpdateCharacter([FromSource] Player player, string guid, List<object> args)
+        {
+            await Answer(player, guid, async () => Json.Stringify(await CharacterService.UpdateCharacterAsync(Convert.ToInt32(args[0]), args[1].ToString())));
+        }
+
+        [EventHandler("PD:Client:Framework:DeleteCharacter")]
+        internal async void OnDeleteCharacter([FromSource] Player player, int characterId)
+        {
+            try
+            {
+                await CharacterService.DeleteCharacterAsync(characterId);
+            }
+            catch (Exception e)
+            {
+                Debug.WriteLine($"FRAMEWORK: could not delete character {characterId}: {e.Message}");
+            }
+        }
+
+        [EventHandler("PD:Client:Framework:GetOwnershipById")]
+        internal async void OnGetOwnershipById([FromSource] Player player, string guid, List<object> args)
+        {
+            await Answer(player, guid, async () => Json.Stringify(await PropertyService.GetPropertyOwnershipById(Convert.ToInt32(args[0]))));
+        }
+
+        [EventHandler("PD:Client:Framework:GetOwnershipsForCharacter")]
+        internal async void OnGetOwnershipsForCharacter([FromSource] Player player, string guid, List<object> args)
+        {
+            await Answer(player, guid, async () => Json.Stringify(await PropertyService.GetCharacterProperties(Convert.ToInt32(args[0]))));
+        }
+
+        /// <summary>
+        /// Answers a client's callback with what the CAD call gives, or with null when it fails.
+        /// </summary>
+        private async Task Answer(Player player, string guid, Func<Task<object>> call)
+        {
+            object value = null;
+            try
+            {
+                value = await call();
+            }
+            catch (Exception e)
+            {
+                Debug.WriteLine($"FRAMEWORK: {e.Message}");
+            }
+            ReturnClientCallback(player, guid, value);
         }
     }
 }

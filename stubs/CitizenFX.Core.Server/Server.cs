@@ -109,22 +109,8 @@ namespace CitizenFX.Core
             Runtime.Dispatch(_server, eventName, Runtime.ParseArgs(json), source);
 
         /// <summary>Runs a server command for a player (source) or the console (0); false when none has that name.</summary>
-        public static bool Command(int source, string name, string[] args, string raw)
-        {
-            foreach (var script in _server.Scripts.ToArray())
-            {
-                if (!script.Commands.TryGetValue(name, out var command)) continue;
-                var values = command.Method.GetParameters().Select(p =>
-                    p.ParameterType == typeof(int) ? source
-                    : p.ParameterType == typeof(Player) ? Runtime.SourcePlayer(source)
-                    : p.ParameterType == typeof(string[]) ? args
-                    : p.ParameterType == typeof(List<object>) ? args.Cast<object>().ToList()
-                    : (object)raw).ToArray();
-                Runtime.RunIn(script, () => command.DynamicInvoke(values));
-                return true;
-            }
-            return false;
-        }
+        public static bool Command(int source, string name, string[] args, string raw) =>
+            Runtime.Command(_server, source, name, args, raw);
 
         /// <summary>Calls a delegate that a script handed to the host, with that script current.</summary>
         public static object Call(Delegate method, params object[] args) =>

@@ -31,6 +31,7 @@ namespace CitizenFX.Core
     {
         internal static Action<string> Output = Console.WriteLine;
         internal static Func<int, object> SourcePlayer = id => null;
+        internal static Action<ScriptContext, string, object[]> LocalEvent = (context, name, args) => { };
         internal static BaseScript Current;
         internal static ScriptContext CreatingContext;
         internal static string CreatingResource;
@@ -153,6 +154,7 @@ namespace CitizenFX.Core
         /// </summary>
         internal static void Dispatch(ScriptContext context, string eventName, object[] args, int source)
         {
+            LocalEvent(context, eventName, args);
             foreach (var script in context.Scripts.ToArray())
             {
                 if (!script.Handlers.Entries.TryGetValue(eventName, out var entry)) continue;
@@ -179,6 +181,26 @@ namespace CitizenFX.Core
                     values[i] = parameters[i].HasDefaultValue ? parameters[i].DefaultValue : Default(type);
             }
             return values;
+        }
+
+        /// <summary>
+        /// Runs a command of one side's scripts for a player (source) or the console (0); false when none has it.
+        /// </summary>
+        internal static bool Command(ScriptContext context, int source, string name, string[] args, string raw)
+        {
+            foreach (var script in context.Scripts.ToArray())
+            {
+                if (!script.Commands.TryGetValue(name, out var command)) continue;
+                var values = command.Method.GetParameters().Select(p =>
+                    p.ParameterType == typeof(int) ? source
+                    : p.ParameterType == typeof(string[]) ? args
+                    : p.ParameterType == typeof(List<object>) ? args.Cast<object>().ToList()
+                    : p.ParameterType == typeof(string) ? raw
+                    : SourcePlayer(source)).ToArray();
+                RunIn(script, () => command.DynamicInvoke(values));
+                return true;
+            }
+            return false;
         }
 
         /// <summary>

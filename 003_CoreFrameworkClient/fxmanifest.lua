@@ -1,0 +1,11 @@
+fx_version 'cerulean'
+game 'gta5'
+
+client_script 'Core.Framework.Client.net.dll'
+
+files {
+    'Solvario.Fivem.Common.dll',
+    'Solvario.Fivem.Common.Client.dll',
+    'Newtonsoft.Json.dll',
+    'spawnLocations.json'
+}

@@ -1,0 +1,295 @@
+// Stand-in for the FiveM client API (not the real CitizenFX.Core.Client): players, peds, entities, the screen
+// and the natives that the client parts call, over the host's shared world (World.cs).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace CitizenFX.Core
+{
+    public abstract partial class BaseScript
+    {
+        protected PlayerList Players { get; } = new PlayerList();
+
+        protected Player LocalPlayer => Game.Player;
+
+        public static void TriggerServerEvent(string eventName, params object[] args) =>
+            ClientRuntime.ToServer(ClientRuntime.Me.Id, eventName, Runtime.Serialize(args));
+    }
+
+    public class Entity
+    {
+        internal Entity(int handle) { Handle = handle; }
+
+        public int Handle { get; }
+
+        internal EntityState S => ClientRuntime.Entities.TryGetValue(Handle, out var s) ? s : new EntityState { Handle = Handle };
+
+        public Vector3 Position
+        {
+            get => S.Position;
+            set
+            {
+                S.Position = value;
+                if (S.Player != 0) Runtime.Print(S.Player, $"ped at {value}");
+            }
+        }
+
+        public float Heading
+        {
+            get => S.Heading;
+            set => S.Heading = value;
+        }
+
+        public Model Model => new Model(S.Model);
+
+        public bool IsCollisionEnabled
+        {
+            get => S.Collision;
+            set => S.Collision = value;
+        }
+
+        public StateBag State => new StateBag(S);
+
+        public bool Exists() => ClientRuntime.Entities.ContainsKey(Handle);
+
+        public void Delete() => ClientRuntime.Entities.Remove(Handle);
+
+        public override bool Equals(object obj) => obj is Entity other && other.Handle == Handle;
+
+        public override int GetHashCode() => Handle;
+
+        public static bool operator ==(Entity a, Entity b) => a is null ? b is null : a.Equals(b);
+
+        public static bool operator !=(Entity a, Entity b) => !(a == b);
+    }
+
+    public class Ped : Entity
+    {
+        internal Ped(int handle) : base(handle) { }
+
+        public bool IsInvincible
+        {
+            get => S.Invincible;
+            set => S.Invincible = value;
+        }
+
+        public bool HasGravity
+        {
+            get => S.Gravity;
+            set => S.Gravity = value;
+        }
+
+        public Vehicle CurrentVehicle => new Vehicle(S.Vehicle);
+
+        public bool IsOnFoot => S.Vehicle == 0;
+
+        public bool IsInVehicle() => S.Vehicle != 0;
+
+        public Tasks Task => new Tasks(this);
+    }
+
+    public class Vehicle : Entity
+    {
+        internal Vehicle(int handle) : base(handle) { }
+    }
+
+    public class Prop : Entity
+    {
+        internal Prop(int handle) : base(handle) { }
+    }
+
+    public class Tasks
+    {
+        private readonly Ped _ped;
+
+        internal Tasks(Ped ped) { _ped = ped; }
+
+        public Task PlayAnimation(string dict, string name, float blendIn, float blendOut, int duration, AnimationFlags flags, float playbackRate)
+        {
+            ClientRuntime.Print($"animation {dict} {name}");
+            return System.Threading.Tasks.Task.CompletedTask;
+        }
+    }
+
+    [Flags]
+    public enum AnimationFlags
+    {
+        None = 0,
+        Loop = 1,
+        StayInEndFrame = 2,
+        UpperBodyOnly = 16,
+        AllowRotation = 32,
+    }
+
+    public struct Model
+    {
+        public Model(int hash) { Hash = hash; }
+
+        public Model(string name) { Hash = Native.API.GetHashKey(name); }
+
+        public int Hash { get; }
+    }
+
+    public class StateBag
+    {
+        private readonly EntityState _entity;
+
+        internal StateBag(EntityState entity) { _entity = entity; }
+
+        public void Set(string key, object value, bool replicated)
+        {
+            _entity.State[key] = value;
+            ClientRuntime.Print($"state {key}: {Newtonsoft.Json.JsonConvert.SerializeObject(value)}");
+        }
+
+        public object Get(string key) => _entity.State.TryGetValue(key, out var value) ? value : null;
+    }
+
+    public class Player
+    {
+        internal Player(int serverId) { ServerId = serverId; }
+
+        public int ServerId { get; }
+
+        public int Handle => ServerId;
+
+        public string Name => ClientRuntime.Clients.TryGetValue(ServerId, out var c) ? c.Name : null;
+
+        public Ped Character => ClientRuntime.Clients.TryGetValue(ServerId, out var c) ? new Ped(c.Ped.Handle) : null;
+
+        public StateBag State => new StateBag(ClientRuntime.Clients[ServerId].Ped);
+
+        public override bool Equals(object obj) => obj is Player other && other.ServerId == ServerId;
+
+        public override int GetHashCode() => ServerId;
+
+        public static bool operator ==(Player a, Player b) => a is null ? b is null : a.Equals(b);
+
+        public static bool operator !=(Player a, Player b) => !(a == b);
+    }
+
+    public class PlayerList : IEnumerable<Player>
+    {
+        public Player this[int serverId] => ClientRuntime.Clients.ContainsKey(serverId) ? new Player(serverId) : null;
+
+        public IEnumerator<Player> GetEnumerator() => ClientRuntime.Clients.Keys.ToList().Select(id => new Player(id)).GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public static class Game
+    {
+        public static Player Player => new Player(ClientRuntime.Me.Id);
+
+        public static Ped PlayerPed => Player.Character;
+    }
+
+    public static class World
+    {
+        public static Task<Prop> CreateProp(Model model, Vector3 position, bool dynamic, bool placeOnGround) =>
+            Task.FromResult(new Prop(ClientRuntime.NewEntity(position, model.Hash).Handle));
+    }
+}
+
+namespace CitizenFX.Core.UI
+{
+    public static class Screen
+    {
+        public static void ShowNotification(string message, bool blinking = false) => ClientRuntime.Print("notification: " + message);
+    }
+}
+
+namespace CitizenFX.Core.Native
+{
+    public enum Hash : ulong
+    {
+        FORCE_ROOM_FOR_PED = 0x52923C4710DD9907,
+    }
+
+    public static class Function
+    {
+        public static void Call(Hash hash, params object[] args) { }
+    }
+
+    public static partial class API
+    {
+        private static int _headshots;
+
+        public static string GetCurrentResourceName() => Runtime.Current?.ResourceName;
+
+        public static string LoadResourceFile(string resource, string file) => ClientRuntime.LoadFile(resource, file);
+
+        public static int PlayerPedId() => ClientRuntime.Me.Ped.Handle;
+
+        public static int PlayerId() => ClientRuntime.Me.Id;
+
+        public static int GetPlayerServerId(int player) => player;
+
+        public static int GetHashKey(string name)
+        {
+            uint hash = 0;
+            foreach (var c in name.ToLowerInvariant())
+            {
+                hash += c;
+                hash += hash << 10;
+                hash ^= hash >> 6;
+            }
+            hash += hash << 3;
+            hash ^= hash >> 11;
+            hash += hash << 15;
+            return unchecked((int)hash);
+        }
+
+        public static void SendNuiMessage(string json) => ClientRuntime.Print("nui " + json);
+
+        public static void SetNuiFocus(bool hasFocus, bool hasCursor) => ClientRuntime.Print($"nui focus {hasFocus} {hasCursor}");
+
+        public static void RegisterNuiCallbackType(string name) { }
+
+        public static void ShutdownLoadingScreenNui() => ClientRuntime.Print("loading screen closed");
+
+        public static void ForceSocialClubUpdate() => ClientRuntime.Print("game quit");
+
+        public static void SwitchOutPlayer(int ped, int flags, int switchType) => ClientRuntime.Print("camera switched out to the clouds");
+
+        public static string GetResourceKvpString(string key) => ClientRuntime.Me.Kvp.TryGetValue(key, out var value) ? value : null;
+
+        public static void SetResourceKvp(string key, string value) => ClientRuntime.Me.Kvp[key] = value;
+
+        public static bool IsControlJustPressed(int group, int control) => ClientRuntime.Me.JustPressed.Contains(control);
+
+        public static int GetPedBoneIndex(int ped, int bone) => bone;
+
+        public static void AttachEntityToEntity(int entity, int to, int bone, float x, float y, float z, float rx, float ry, float rz, bool p9, bool softPinning, bool collision, bool isPed, int vertexIndex, bool fixedRot) =>
+            ClientRuntime.Entities[entity].Position = ClientRuntime.Entities[to].Position;
+
+        public static int RegisterPedheadshot(int ped) => ++_headshots;
+
+        public static bool IsPedheadshotReady(int handle) => true;
+
+        public static bool IsPedheadshotValid(int handle) => true;
+
+        public static string GetPedheadshotTxdString(int handle) => $"headshot_{handle}";
+
+        public static void UnregisterPedheadshot(int handle) { }
+
+        public static void DrawSprite(string dict, string name, float x, float y, float width, float height, float heading, int r, int g, int b, int a) =>
+            ClientRuntime.Show($"sprite {dict}/{name} at {x:0.###},{y:0.###}");
+
+        public static void SetTextScale(float scale, float size) { }
+
+        public static void SetTextFont(int font) { }
+
+        public static void SetTextColour(int r, int g, int b, int a) { }
+
+        public static void BeginTextCommandDisplayText(string format) => _text = "";
+
+        public static void AddTextComponentSubstringPlayerName(string text) => _text += text;
+
+        public static void EndTextCommandDisplayText(float x, float y) => ClientRuntime.Show($"text {_text} at {x:0.###},{y:0.###}");
+
+        private static string _text = "";
+    }
+}
