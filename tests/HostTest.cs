@@ -1,7 +1,9 @@
 using System;
 using CadApi;
 using FxHost;
+using System.Linq;
 using Microsoft.AspNetCore.Builder;
+using Newtonsoft.Json;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -44,6 +46,28 @@ namespace Solvario.Tests
         {
             Host.Send("connect " + player);
             return Host.WaitUntil(l => l.EndsWith("] admitted") || l.Contains("] refused:"), 8000, "admitted or refused");
+        }
+
+        /// <summary>Connects a player and waits for the character screen.</summary>
+        protected void Join(string player)
+        {
+            Connect(player);
+            Host.WaitFor("nui {\"type\":\"CORE_SEND_CHARACTERS_AND_DATA\"");
+        }
+
+        /// <summary>The page's spawnAsAt for a seed character, as the CAD holds it, at a place.</summary>
+        protected static string SpawnAs(int player, int characterId, string ownershipId = "", float x = 195.17f, float y = -933.77f, float z = 30.69f)
+        {
+            var character = CadServer.Data.CharacterView(CadServer.Data.Characters.Single(c => c.CharacterId == characterId));
+            var json = System.Text.Json.JsonSerializer.Serialize(character);
+            return $"{player} nui spawnAsAt " + JsonConvert.SerializeObject(new { json, ownershipId, xPos = $"{x}", yPos = $"{y}", zPos = $"{z}" });
+        }
+
+        /// <summary>Plays a seed character, moved at once (no cloud switch).</summary>
+        protected void Play(int player, int characterId, float x = 195.17f, float y = -933.77f, float z = 30.69f)
+        {
+            Send($"{player} nui saveSettings {{\"cloud\":\"false\",\"dark\":\"true\"}}", $"[{player}] local event PD:Framework:UserChanged");
+            Send(SpawnAs(player, characterId, "", x, y, z), $"[{player}] ped at");
         }
 
         protected string Send(string line, params string[] expected)

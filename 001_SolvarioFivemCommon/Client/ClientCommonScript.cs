@@ -16,6 +16,7 @@ namespace Solvario.Fivem.Common.Client
 
         protected ClientCommonScript()
         {
+            Draw.Forget();
             Tick += Draw.DrawFrame;
         }
 

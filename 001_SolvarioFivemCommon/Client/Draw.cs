@@ -77,6 +77,11 @@ namespace Solvario.Fivem.Common.Client
         }
 
         /// <summary>
+        /// Drops what this resource had on screen, as a script starts.
+        /// </summary>
+        internal static void Forget() => _cards.Remove(Key);
+
+        /// <summary>
         /// Draws this resource's card while it is shown.
         /// </summary>
         internal static async Task DrawFrame()

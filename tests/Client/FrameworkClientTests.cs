@@ -8,13 +8,6 @@ namespace Solvario.Tests.Client
     {
         public const string Lisa = "{\\\"CharacterId\\\":3,\\\"FirstName\\\":\\\"Lisa\\\",\\\"LastName\\\":\\\"Moreno\\\",\\\"DateOfBirth\\\":\\\"1995-02-17T00:00:00\\\",\\\"DepartmentId\\\":4,\\\"Department\\\":{\\\"DepartmentId\\\":4,\\\"ShortName\\\":\\\"CIV\\\",\\\"Type\\\":4}}";
 
-        /// <summary>Connects a player and waits for the character screen.</summary>
-        protected void Join(string player)
-        {
-            Connect(player);
-            Host.WaitFor("nui {\"type\":\"CORE_SEND_CHARACTERS_AND_DATA\"");
-        }
-
         protected static string SpawnAs(int player, string characterJson, string ownershipId = "", string at = "\"xPos\":\"195.17\",\"yPos\":\"-933.77\",\"zPos\":\"30.69\"") =>
             $"{player} nui spawnAsAt {{\"json\":\"{characterJson}\",\"ownershipId\":\"{ownershipId}\",{at}}}";
 
