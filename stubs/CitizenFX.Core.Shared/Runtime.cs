@@ -97,10 +97,11 @@ namespace CitizenFX.Core
         internal static void Pump()
         {
             List<TaskCompletionSource<bool>> due;
+            var now = Now;
             lock (_timers)
             {
-                due = _timers.Where(t => t.Item1 <= Now).Select(t => t.Item2).ToList();
-                _timers.RemoveAll(t => t.Item1 <= Now);
+                due = _timers.Where(t => t.Item1 <= now).Select(t => t.Item2).ToList();
+                _timers.RemoveAll(t => t.Item1 <= now);
             }
             foreach (var tcs in due) tcs.TrySetResult(true);
             Drain();
