@@ -143,8 +143,6 @@ namespace CitizenFX.Core
             _entity.State[key] = value;
             ClientRuntime.Print($"state {key}: {Newtonsoft.Json.JsonConvert.SerializeObject(value)}");
         }
-
-        public object Get(string key) => _entity.State.TryGetValue(key, out var value) ? value : null;
     }
 
     public class Player

@@ -107,8 +107,6 @@ namespace CitizenFX.Core
             Clients.Remove(id);
         }
 
-        public static bool HasPlayer(int id) => Clients.ContainsKey(id);
-
         public static object Create(int id, Type type, string resource) => Runtime.Create(Clients[id].Context, type, resource);
 
         /// <summary>A client event for a player's scripts (from the server or the player's own); args is a JSON array.</summary>

@@ -25,7 +25,6 @@ namespace CitizenFX.Core
     {
         public CommandAttribute(string command) { Command = command; }
         public string Command { get; }
-        public bool Restricted { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Method)]
@@ -167,10 +166,6 @@ namespace CitizenFX.Core
     public static class Debug
     {
         public static void WriteLine(string message) => Runtime.Print(message);
-
-        public static void WriteLine(string format, params object[] args) => Runtime.Print(string.Format(format, args));
-
-        public static void Write(string message) => Runtime.Print(message);
     }
 
     /// <summary>

@@ -95,11 +95,6 @@ namespace FxHost
             _echo?.Invoke(line);
         }
 
-        public List<string> Lines
-        {
-            get { lock (_lines) return _lines.ToList(); }
-        }
-
         /// <summary>Queues a line of input, as typed into the host; later waits look at what is printed from now on.</summary>
         public void Send(string line)
         {

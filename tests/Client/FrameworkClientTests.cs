@@ -6,11 +6,6 @@ namespace Solvario.Tests.Client
 {
     public class FrameworkClientTests : HostTest
     {
-        public const string Lisa = "{\\\"CharacterId\\\":3,\\\"FirstName\\\":\\\"Lisa\\\",\\\"LastName\\\":\\\"Moreno\\\",\\\"DateOfBirth\\\":\\\"1995-02-17T00:00:00\\\",\\\"DepartmentId\\\":4,\\\"Department\\\":{\\\"DepartmentId\\\":4,\\\"ShortName\\\":\\\"CIV\\\",\\\"Type\\\":4}}";
-
-        protected static string SpawnAs(int player, string characterJson, string ownershipId = "", string at = "\"xPos\":\"195.17\",\"yPos\":\"-933.77\",\"zPos\":\"30.69\"") =>
-            $"{player} nui spawnAsAt {{\"json\":\"{characterJson}\",\"ownershipId\":\"{ownershipId}\",{at}}}";
-
         [Fact]
         public void Start_SendsCharactersPrimaryDepartmentFirst()
         {
@@ -32,22 +27,22 @@ namespace Solvario.Tests.Client
             Join(Jordan);
             Send("1 nui saveSettings {\"cloud\":\"false\",\"dark\":\"true\"}", "[1] local event PD:Framework:UserChanged", "Jordan Reyes");
             Host.WaitFor("[1] nui {\"type\":\"CORE_HIDE_UI\"}");
-            Send(SpawnAs(1, Lisa), "[1] local event PD:Framework:CharacterChanged", "Lisa");
+            Send(SpawnAs(1, 3), "[1] local event PD:Framework:CharacterChanged", "Lisa");
             Host.WaitFor("[1] state CharacterName: \"Lisa Moreno\"");
             Host.WaitFor("[1] chat: (FrameworkChatMsgGrey) PD You are now playing as Lisa Moreno (CIV)");
             Host.WaitFor("[1] ped at 195.17 -933.77 30.69");
             Host.WaitFor("[1] nui {\"type\":\"CORE_HIDE_UI\"}");
             Send("1 /framework", "CORE_SEND_CHARACTERS_AND_DATA");
-            Send(SpawnAs(1, Lisa, "1"), "[1] local event PD:Client:Properties:EnterProperty", "4 Integrity Way, Apt 28");
+            Send(SpawnAs(1, 3, "1"), "[1] local event PD:Client:Properties:EnterProperty", "4 Integrity Way, Apt 28");
         }
 
         [Fact]
         public void SpawnAsAt_CloudSwitch_AndBadJsonKeepsThePageOpen()
         {
             Join(Jordan);
-            Send(SpawnAs(1, "not a character"), "[1] nui result spawnAsAt: ok");
+            Send("1 nui spawnAsAt {\"json\":\"not a character\",\"xPos\":\"1\",\"yPos\":\"1\",\"zPos\":\"1\"}", "[1] nui result spawnAsAt: ok");
             Assert.False(Host.Saw(200, "CORE_HIDE_UI"));
-            Send(SpawnAs(1, Lisa), "[1] camera switched out to the clouds");
+            Send(SpawnAs(1, 3), "[1] camera switched out to the clouds");
             Host.WaitFor(6000, "[1] ped at 195.17 -933.77 30.69");
         }
 
@@ -90,7 +85,7 @@ namespace Solvario.Tests.Client
             Send("1 /dob", "[1] chat: [^1PD^7]: You must select a character");
             Send("1 /cash", "[1] local event PD:Client:Economy:PeekHUD");
             Send("1 event PD:Client:Framework:sendFrameworkMessageTemplate [3, \"Stop\"]", "[1] chat: (FrameworkChatMsgRed) PD Stop");
-            Send(SpawnAs(1, Lisa), "You are now playing as");
+            Send(SpawnAs(1, 3), "You are now playing as");
             Send("1 /dob", "[1] chat: [^1PD^7]: Lisa Moreno's date of birth is: 02/17/1995");
             Send("1 export 003_CoreFrameworkClient GetCurrentCharacter", "[1] export", "\"FirstName\":\"Lisa\"");
         }
