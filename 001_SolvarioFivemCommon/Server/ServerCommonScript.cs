@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using CitizenFX.Core;
 
 namespace Solvario.Fivem.Common.Server
@@ -31,6 +32,23 @@ namespace Solvario.Fivem.Common.Server
         public void ReturnClientCallback(Player player, string guid, object value)
         {
             player.TriggerEvent("PD:Client:CB:Response", guid, value);
+        }
+
+        /// <summary>
+        /// Answers a client's callback with what the call gives, or with null when it fails.
+        /// </summary>
+        protected async Task Answer(Player player, string guid, Func<Task<object>> call)
+        {
+            object value = null;
+            try
+            {
+                value = await call();
+            }
+            catch (Exception e)
+            {
+                Debug.WriteLine($"{GetType().Namespace}: {e.Message}");
+            }
+            ReturnClientCallback(player, guid, value);
         }
 
         [EventHandler("PD:Server:CB:Response")]

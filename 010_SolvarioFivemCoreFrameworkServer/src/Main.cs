@@ -68,22 +68,5 @@ namespace Solvario.Fivem.Core.Framework.Server
         {
             await Answer(player, guid, async () => Json.Stringify(await PropertyService.GetCharacterProperties(Convert.ToInt32(args[0]))));
         }
-
-        /// <summary>
-        /// Answers a client's callback with what the CAD call gives, or with null when it fails.
-        /// </summary>
-        private async Task Answer(Player player, string guid, Func<Task<object>> call)
-        {
-            object value = null;
-            try
-            {
-                value = await call();
-            }
-            catch (Exception e)
-            {
-                Debug.WriteLine($"FRAMEWORK: {e.Message}");
-            }
-            ReturnClientCallback(player, guid, value);
-        }
     }
 }

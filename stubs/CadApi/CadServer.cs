@@ -90,6 +90,40 @@ namespace CadApi
                 return Results.Ok(character.CashOnHand);
             });
 
+            // Bank accounts
+            d.MapGet("bank/accounts/ownedBy/{id:int}", (int id) => Data.BankAccounts.Where(a => a.CharacterId == id));
+            d.MapPost("bank/account", async (HttpRequest request) =>
+            {
+                var body = await Body(request);
+                var account = new BankAccount
+                {
+                    BankAccountId = Store.NextId(Data.BankAccounts, a => a.BankAccountId),
+                    CharacterId = (int)body["characterId"],
+                    AccountName = (string)body["accountName"],
+                    Bank = (string)body["bank"],
+                    Balance = (double)body["startingBalance"],
+                };
+                if (Data.Characters.All(c => c.CharacterId != account.CharacterId)) return Results.NotFound();
+                Data.BankAccounts.Add(account);
+                return Results.Ok(account);
+            });
+            d.MapPut("bank/account/{id:int}", async (int id, HttpRequest request) =>
+            {
+                var account = Data.BankAccounts.FirstOrDefault(a => a.BankAccountId == id);
+                if (account == null) return Results.NotFound();
+                account.AccountName = (string)(await Body(request))["accountName"] ?? account.AccountName;
+                return Results.Ok(account);
+            });
+            d.MapDelete("bank/account/{id:int}", (int id) =>
+                Data.BankAccounts.RemoveAll(a => a.BankAccountId == id) == 0 ? Results.NotFound() : Results.Ok());
+            d.MapPost("bank/account/{id:int}/balance", async (int id, HttpRequest request) =>
+            {
+                var account = Data.BankAccounts.FirstOrDefault(a => a.BankAccountId == id);
+                if (account == null) return Results.NotFound();
+                account.Balance += (double)(await Body(request))["amount"];
+                return Results.Ok(account.Balance);
+            });
+
             // Properties
             d.MapGet("property/getProperties", () => Data.Properties);
             d.MapGet("property/getAddresses", () => Data.Addresses);

@@ -184,8 +184,52 @@ namespace CitizenFX.Core
         public static Ped PlayerPed => Player.Character;
     }
 
+    public enum BlipColor
+    {
+        White = 0,
+        Red = 1,
+        Green = 2,
+        Blue = 3,
+    }
+
+    public enum BlipSprite
+    {
+        Safehouse = 40,
+    }
+
+    /// <summary>A map blip, seen by the player who created it.</summary>
+    public class Blip
+    {
+        public Blip(int handle) { Handle = handle; }
+
+        public int Handle { get; }
+
+        internal BlipState S => ClientRuntime.Blips.TryGetValue(Handle, out var s) ? s : new BlipState();
+
+        public BlipSprite Sprite { get => S.Sprite; set => S.Sprite = value; }
+
+        public BlipColor Color { get => S.Color; set => S.Color = value; }
+
+        public float Scale { get; set; }
+
+        public bool IsShortRange { get; set; }
+
+        public string Name { get => S.Name; set => S.Name = value; }
+
+        public bool Exists() => ClientRuntime.Blips.ContainsKey(Handle);
+
+        public void Delete()
+        {
+            if (!ClientRuntime.Blips.TryGetValue(Handle, out var s)) return;
+            ClientRuntime.Blips.Remove(Handle);
+            Runtime.Print(s.Player, $"blip removed: {s.Name}");
+        }
+    }
+
     public static class World
     {
+        public static Blip CreateBlip(Vector3 position) => new Blip(ClientRuntime.NewBlip(position));
+
         public static Task<Prop> CreateProp(Model model, Vector3 position, bool dynamic, bool placeOnGround) =>
             Task.FromResult(new Prop(ClientRuntime.NewEntity(position, model.Hash).Handle));
     }
@@ -196,6 +240,8 @@ namespace CitizenFX.Core.UI
     public static class Screen
     {
         public static void ShowNotification(string message, bool blinking = false) => ClientRuntime.Print("notification: " + message);
+
+        public static void DisplayHelpTextThisFrame(string text) => ClientRuntime.Show("help: " + text);
     }
 }
 
@@ -245,6 +291,12 @@ namespace CitizenFX.Core.Native
         public static void SetNuiFocus(bool hasFocus, bool hasCursor) => ClientRuntime.Print($"nui focus {hasFocus} {hasCursor}");
 
         public static void RegisterNuiCallbackType(string name) { }
+
+        public static bool IsHudHidden() => false;
+
+        public static bool IsPauseMenuActive() => false;
+
+        public static void StatSetFloat(uint stat, float value, bool save) { }
 
         public static void ShutdownLoadingScreenNui() => ClientRuntime.Print("loading screen closed");
 

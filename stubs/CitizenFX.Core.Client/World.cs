@@ -21,6 +21,15 @@ namespace CitizenFX.Core
         public readonly Dictionary<string, object> State = new Dictionary<string, object>();
     }
 
+    internal class BlipState
+    {
+        public int Player;
+        public Vector3 Position;
+        public BlipSprite Sprite;
+        public BlipColor Color;
+        public string Name;
+    }
+
     internal class ClientState
     {
         public int Id;
@@ -43,6 +52,7 @@ namespace CitizenFX.Core
     {
         internal static readonly Dictionary<int, ClientState> Clients = new Dictionary<int, ClientState>();
         internal static readonly Dictionary<int, EntityState> Entities = new Dictionary<int, EntityState>();
+        internal static readonly Dictionary<int, BlipState> Blips = new Dictionary<int, BlipState>();
         private static int _nextHandle = 1000;
 
         /// <summary>Sends a server event: player, name, JSON array of arguments.</summary>
@@ -67,10 +77,17 @@ namespace CitizenFX.Core
             return entity;
         }
 
+        internal static int NewBlip(Vector3 position)
+        {
+            Blips[++_nextHandle] = new BlipState { Player = Me.Id, Position = position };
+            return _nextHandle;
+        }
+
         public static void Reset()
         {
             Clients.Clear();
             Entities.Clear();
+            Blips.Clear();
             Runtime.Reset();
             Runtime.LocalEvent = OnLocalEvent;
         }
@@ -157,6 +174,8 @@ namespace CitizenFX.Core
                 client.Frame = new HashSet<string>();
             }
             Runtime.Pump();
+            foreach (var blip in Blips.Values.Where(b => Clients.ContainsKey(b.Player)))
+                Clients[blip.Player].Frame.Add($"blip {blip.Name} ({blip.Color}, {blip.Sprite}) at {blip.Position}");
             foreach (var client in Clients.Values.ToArray())
             {
                 foreach (var what in client.Frame.Where(f => !client.LastFrame.Contains(f)).OrderBy(f => f)) Runtime.Print(client.Id, what);
