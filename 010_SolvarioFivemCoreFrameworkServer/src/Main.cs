@@ -68,5 +68,45 @@ namespace Solvario.Fivem.Core.Framework.Server
         {
             await Answer(player, guid, async () => Json.Stringify(await PropertyService.GetCharacterProperties(Convert.ToInt32(args[0]))));
         }
+
+        [EventHandler("PD:Server:Framework:Properties:GetAddresses")]
+        internal async void OnGetAddresses([FromSource] Player player, string guid, List<object> args)
+        {
+            await Answer(player, guid, async () => Json.Stringify(await PropertyService.GetPropertyAddresses()));
+        }
+
+        [EventHandler("PD:Server:Framework:Properties:GetProperties")]
+        internal async void OnGetProperties([FromSource] Player player, string guid, List<object> args)
+        {
+            await Answer(player, guid, async () => Json.Stringify(await PropertyService.GetProperties()));
+        }
+
+        [EventHandler("PD:Server:Framework:Properties:GetCharacterProperties")]
+        internal async void OnGetCharacterProperties([FromSource] Player player, string guid, List<object> args)
+        {
+            await Answer(player, guid, async () => Json.Stringify(await PropertyService.GetCharacterProperties(Convert.ToInt32(args[0]))));
+        }
+
+        [EventHandler("PD:Server:Framework:Properties:GetOwnershipsByAddress")]
+        internal async void OnGetOwnershipsByAddress([FromSource] Player player, string guid, List<object> args)
+        {
+            await Answer(player, guid, async () => Json.Stringify(await PropertyService.GetOwnershipsByAddress(Convert.ToInt32(args[0]))));
+        }
+
+        [EventHandler("PD:Server:Framework:Properties:BuyProperty")]
+        internal async void OnBuyProperty([FromSource] Player player, string guid, List<object> args)
+        {
+            await Answer(player, guid, async () => Json.Stringify(await PropertyService.CreatePropertyOwnership(args[0].ToString())));
+        }
+
+        [EventHandler("PD:Server:Framework:Properties:SellProperty")]
+        internal async void OnSellProperty([FromSource] Player player, string guid, List<object> args)
+        {
+            await Answer(player, guid, async () =>
+            {
+                await PropertyService.DeletePropertyOwnership(Convert.ToInt32(args[0]));
+                return true;
+            });
+        }
     }
 }

@@ -177,8 +177,31 @@ namespace CitizenFX.Core
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
+    public class Camera
+    {
+        public Camera(int handle) { Handle = handle; }
+
+        public int Handle { get; }
+    }
+
+    public enum MarkerType
+    {
+        VerticalCylinder = 1,
+    }
+
+    public static class Audio
+    {
+        public static int PlaySoundFrontend(string soundFile, string soundSet)
+        {
+            ClientRuntime.Print($"sound {soundSet}/{soundFile}");
+            return 0;
+        }
+    }
+
     public static class Game
     {
+        public static int GameTime => (int)Runtime.Now;
+
         public static Player Player => new Player(ClientRuntime.Me.Id);
 
         public static Ped PlayerPed => Player.Character;
@@ -230,6 +253,9 @@ namespace CitizenFX.Core
     {
         public static Blip CreateBlip(Vector3 position) => new Blip(ClientRuntime.NewBlip(position));
 
+        public static void DrawMarker(MarkerType type, Vector3 pos, Vector3 dir, Vector3 rot, Vector3 scale, System.Drawing.Color color) =>
+            ClientRuntime.Show($"marker {type} ({color.R},{color.G},{color.B}) at {pos}");
+
         public static Task<Prop> CreateProp(Model model, Vector3 position, bool dynamic, bool placeOnGround) =>
             Task.FromResult(new Prop(ClientRuntime.NewEntity(position, model.Hash).Handle));
     }
@@ -242,6 +268,11 @@ namespace CitizenFX.Core.UI
         public static void ShowNotification(string message, bool blinking = false) => ClientRuntime.Print("notification: " + message);
 
         public static void DisplayHelpTextThisFrame(string text) => ClientRuntime.Show("help: " + text);
+
+        public static class Fading
+        {
+            public static void FadeIn(int duration) => ClientRuntime.Me.FadedOutAt = long.MaxValue;
+        }
     }
 }
 
@@ -297,6 +328,45 @@ namespace CitizenFX.Core.Native
         public static bool IsPauseMenuActive() => false;
 
         public static void StatSetFloat(uint stat, float value, bool save) { }
+
+        public static void DoScreenFadeOut(int duration) => ClientRuntime.Me.FadedOutAt = Runtime.Now + duration;
+
+        public static bool IsScreenFadedOut() => Runtime.Now >= ClientRuntime.Me.FadedOutAt;
+
+        public static void DecorRegister(string name, int type) { }
+
+        public static void DecorSetInt(int entity, string name, int value) => ClientRuntime.Entities[entity].Decors[name] = value;
+
+        public static int DecorGetInt(int entity, string name) =>
+            ClientRuntime.Entities.TryGetValue(entity, out var e) && e.Decors.TryGetValue(name, out var v) ? (int)v : 0;
+
+        public static void DecorSetBool(int entity, string name, bool value) => ClientRuntime.Entities[entity].Decors[name] = value;
+
+        public static bool DecorGetBool(int entity, string name) =>
+            ClientRuntime.Entities.TryGetValue(entity, out var e) && e.Decors.TryGetValue(name, out var v) && (bool)v;
+
+        /// <summary>Hides another player from this one (or shows them again).</summary>
+        public static void NetworkConcealPlayer(int player, bool toggle, bool allowDamagingWhileConcealed)
+        {
+            if (toggle ? ClientRuntime.Me.Concealed.Add(player) : ClientRuntime.Me.Concealed.Remove(player))
+                ClientRuntime.Print(toggle ? $"player {player} concealed" : $"player {player} visible");
+        }
+
+        public static bool NetworkIsPlayerConcealed(int player) => ClientRuntime.Me.Concealed.Contains(player);
+
+        public static bool IsInteriorScene() => GetInteriorAtCoords(ClientRuntime.Me.Ped.Position.X, ClientRuntime.Me.Ped.Position.Y, ClientRuntime.Me.Ped.Position.Z) != 0;
+
+        /// <summary>The interior (its place in the world's list, from 1) within reach of the point, or 0.</summary>
+        public static int GetInteriorAtCoords(float x, float y, float z) =>
+            ClientRuntime.Interiors.FindIndex(i => i.DistanceTo(new Vector3(x, y, z)) <= ClientRuntime.InteriorRadius) + 1;
+
+        public static void RequestIpl(string name) => ClientRuntime.Print($"ipl loaded {name}");
+
+        public static void RemoveIpl(string name) => ClientRuntime.Print($"ipl removed {name}");
+
+        public static void LoadInterior(int interior) { }
+
+        public static void DisableInterior(int interior, bool toggle) { }
 
         public static void ShutdownLoadingScreenNui() => ClientRuntime.Print("loading screen closed");
 

@@ -41,6 +41,8 @@ namespace CitizenFX.Core
         public HashSet<int> JustPressed = new HashSet<int>();
         public HashSet<string> Frame = new HashSet<string>();
         public HashSet<string> LastFrame = new HashSet<string>();
+        public readonly HashSet<int> Concealed = new HashSet<int>();
+        public long FadedOutAt = long.MaxValue;
 
         public ClientState(int id) { Id = id; Context = new ScriptContext(id); }
     }
@@ -53,6 +55,10 @@ namespace CitizenFX.Core
         internal static readonly Dictionary<int, ClientState> Clients = new Dictionary<int, ClientState>();
         internal static readonly Dictionary<int, EntityState> Entities = new Dictionary<int, EntityState>();
         internal static readonly Dictionary<int, BlipState> Blips = new Dictionary<int, BlipState>();
+
+        internal static readonly List<Vector3> Interiors = new List<Vector3>();
+
+        internal const float InteriorRadius = 20f;
         private static int _nextHandle = 1000;
 
         /// <summary>Sends a server event: player, name, JSON array of arguments.</summary>
@@ -83,11 +89,15 @@ namespace CitizenFX.Core
             return _nextHandle;
         }
 
+        /// <summary>An interior of the world (the host adds the CAD seed's property coordinates).</summary>
+        public static void AddInterior(float x, float y, float z) => Interiors.Add(new Vector3(x, y, z));
+
         public static void Reset()
         {
             Clients.Clear();
             Entities.Clear();
             Blips.Clear();
+            Interiors.Clear();
             Runtime.Reset();
             Runtime.LocalEvent = OnLocalEvent;
         }
@@ -159,6 +169,10 @@ namespace CitizenFX.Core
             Runtime.Print(id, $"at {Clients[id].Ped.Position}");
         }
 
+        /// <summary>Runs an action for a player as the resource's script (a menu item chosen, from the host).</summary>
+        public static void Run(int id, string resource, Action action) =>
+            Runtime.RunIn(Clients[id].Context.Scripts.FirstOrDefault(s => s.ResourceName == resource), () => { action(); return null; });
+
         public static object Export(int id, string resource, string name) =>
             Clients[id].Context.Exports.TryGetValue((resource, name), out var method)
                 ? Runtime.RunIn(Clients[id].Context.Scripts.FirstOrDefault(s => s.ResourceName == resource), () => Runtime.InvokeLoose(method, new object[0]))
@@ -170,8 +184,6 @@ namespace CitizenFX.Core
             {
                 client.JustPressed = client.Pressed;
                 client.Pressed = new HashSet<int>();
-                client.LastFrame = client.Frame;
-                client.Frame = new HashSet<string>();
             }
             Runtime.Pump();
             foreach (var blip in Blips.Values.Where(b => Clients.ContainsKey(b.Player)))
@@ -179,6 +191,8 @@ namespace CitizenFX.Core
             foreach (var client in Clients.Values.ToArray())
             {
                 foreach (var what in client.Frame.Where(f => !client.LastFrame.Contains(f)).OrderBy(f => f)) Runtime.Print(client.Id, what);
+                client.LastFrame = client.Frame;
+                client.Frame = new HashSet<string>();
             }
         }
     }

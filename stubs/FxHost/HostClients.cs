@@ -1,5 +1,6 @@
 // Stand-in host, client side (not FiveM): each admitted player's client scripts, in the shared game world of the
-// client stand-in, and the player's input (nui, key, goto, event, export).
+// client stand-in, the interiors at the CAD seed's property coordinates, and the player's input (nui, key, goto,
+// event, menu, export).
 using System.IO;
 using System.Linq;
 using CitizenFX.Core;
@@ -11,6 +12,11 @@ namespace FxHost
         private void ResetClients()
         {
             ClientRuntime.Reset();
+            MenuAPI.MenuController.Reset();
+            var seed = Path.Combine(Root ?? "", "stubs", "CadApi", "seed.json");
+            if (File.Exists(seed))
+                foreach (var c in Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(seed))["properties"].Select(p => p["coordinate"]))
+                    ClientRuntime.AddInterior((float)c["x"], (float)c["y"], (float)c["z"]);
             ClientRuntime.Output = Print;
             ClientRuntime.ToServer = (player, name, json) => _deliveries.Enqueue(() => ServerRuntime.Event(name, player, json));
             ClientRuntime.LoadFile = (resource, file) =>
@@ -50,6 +56,9 @@ namespace FxHost
                     return;
                 case "event":
                     ClientRuntime.Event(id, words[2], Rest(line, 3));
+                    return;
+                case "menu":
+                    if (!MenuAPI.MenuController.Select(id, int.Parse(words[2]))) Print($"[{id}] no menu open");
                     return;
                 case "export":
                     Print($"[{id}] export {words[2]} {words[3]}: {Newtonsoft.Json.JsonConvert.SerializeObject(ClientRuntime.Export(id, words[2], words[3]))}");
