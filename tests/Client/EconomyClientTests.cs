@@ -56,6 +56,9 @@ namespace Solvario.Tests.Client
             Send($"1 nui CreateAccount {{\"name\":\"{new string('a', 33)}\",\"initDeposit\":\"10\",\"closestLoc\":\"1\"}}", "ECONOMY_ERROR_MESSAGE", "32 characters or less");
             Assert.Equal(2, CadServer.Data.BankAccounts.Count);
             Assert.Equal(800, Cash(3));
+            CadServer.Data.Characters.RemoveAll(c => c.CharacterId == 3);
+            Send("1 nui CreateAccount {\"name\":\"Savings\",\"initDeposit\":\"10\",\"closestLoc\":\"1\"}", "[1] nui result CreateAccount: ok");
+            Host.WaitFor("ECONOMY_ERROR_MESSAGE", "error creating your bank account");
         }
 
         [Fact]

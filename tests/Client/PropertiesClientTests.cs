@@ -90,6 +90,9 @@ namespace Solvario.Tests.Client
             Send("1 menu 4", "[1] notification: ~g~You sold 4 Integrity Way, Apt 30~s~");
             Host.WaitFor("[1] blip Property (White, 350) at " + Address1);
             Assert.DoesNotContain(CadServer.Data.Ownerships, o => o.CharacterId == 1);
+            CadServer.Data.Characters.RemoveAll(c => c.CharacterId == 1);
+            Menu(1, "3: Buy 4 Integrity Way, Apt 30");
+            Send("1 menu 3", "[1] notification: ~r~That did not work, try again later~s~");
         }
 
         [Fact]
