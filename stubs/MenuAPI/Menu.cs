@@ -39,7 +39,7 @@ namespace MenuAPI
 
         public string MenuSubtitle { get; set; }
 
-        public bool Visible { get; private set; }
+        private bool Visible { get; set; }
 
         public event ItemSelectEvent OnItemSelect;
 
@@ -50,8 +50,6 @@ namespace MenuAPI
             _items.Add(item);
             if (Visible) Print(_items.Count - 1);
         }
-
-        public List<MenuItem> GetMenuItems() => new List<MenuItem>(_items);
 
         public void OpenMenu()
         {
