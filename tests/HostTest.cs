@@ -1,5 +1,6 @@
 using System;
 using CadApi;
+using CitizenFX.Core;
 using FxHost;
 using System.Linq;
 using Microsoft.AspNetCore.Builder;
@@ -68,6 +69,13 @@ namespace Solvario.Tests
         {
             Send($"{player} nui saveSettings {{\"cloud\":\"false\",\"dark\":\"true\"}}", $"[{player}] local event PD:Framework:UserChanged");
             Send(SpawnAs(player, characterId, "", x, y, z), $"[{player}] ped at");
+        }
+
+        /// <summary>From now on, prints each server event a player's scripts send: "[ID] to server NAME JSON".</summary>
+        protected void ShowEventsToServer()
+        {
+            var toServer = ClientRuntime.ToServer;
+            ClientRuntime.ToServer = (player, name, json) => { Host.Print($"[{player}] to server {name} {json}"); toServer(player, name, json); };
         }
 
         protected string Send(string line, params string[] expected)

@@ -169,13 +169,14 @@ namespace CitizenFX.Core
             Runtime.Print(id, $"at {Clients[id].Ped.Position}");
         }
 
+        private static BaseScript ScriptOf(int id, string resource) => Clients[id].Context.Scripts.FirstOrDefault(s => s.ResourceName == resource);
+
         /// <summary>Runs an action for a player as the resource's script (a menu item chosen, from the host).</summary>
-        public static void Run(int id, string resource, Action action) =>
-            Runtime.RunIn(Clients[id].Context.Scripts.FirstOrDefault(s => s.ResourceName == resource), () => { action(); return null; });
+        public static void Run(int id, string resource, Action action) => Runtime.RunIn(ScriptOf(id, resource), () => { action(); return null; });
 
         public static object Export(int id, string resource, string name) =>
             Clients[id].Context.Exports.TryGetValue((resource, name), out var method)
-                ? Runtime.RunIn(Clients[id].Context.Scripts.FirstOrDefault(s => s.ResourceName == resource), () => Runtime.InvokeLoose(method, new object[0]))
+                ? Runtime.RunIn(ScriptOf(id, resource), () => Runtime.InvokeLoose(method, new object[0]))
                 : throw new ArgumentException($"no export {resource} {name}");
 
         public static void Pump()

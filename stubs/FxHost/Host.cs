@@ -45,6 +45,7 @@ namespace FxHost
             ServerRuntime.ToClient = ToClient;
             ServerRuntime.AddExport("connectqueue", "GetQueueExports", new Func<object>(() => new ConnectQueue(this)));
             ResetClients();
+            LoadInteriors();
             foreach (var line in File.ReadAllLines(Path.Combine(Root, "stubs", "FxHost", "server.cfg")).Concat(config)) Execute(line);
             LoadResources();
             _thread = new Thread(Loop) { IsBackground = true, Name = "FxHost" };

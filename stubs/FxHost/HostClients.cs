@@ -13,10 +13,6 @@ namespace FxHost
         {
             ClientRuntime.Reset();
             MenuAPI.MenuController.Reset();
-            var seed = Path.Combine(Root ?? "", "stubs", "CadApi", "seed.json");
-            if (File.Exists(seed))
-                foreach (var c in Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(seed))["properties"].Select(p => p["coordinate"]))
-                    ClientRuntime.AddInterior((float)c["x"], (float)c["y"], (float)c["z"]);
             ClientRuntime.Output = Print;
             ClientRuntime.ToServer = (player, name, json) => _deliveries.Enqueue(() => ServerRuntime.Event(name, player, json));
             ClientRuntime.LoadFile = (resource, file) =>
@@ -24,6 +20,15 @@ namespace FxHost
                 var path = Path.Combine(Root ?? "", resource, file);
                 return File.Exists(path) ? File.ReadAllText(path) : null;
             };
+        }
+
+        /// <summary>The world's interiors: where the CAD seed's properties are.</summary>
+        private void LoadInteriors()
+        {
+            var seed = Path.Combine(Root, "stubs", "CadApi", "seed.json");
+            if (!File.Exists(seed)) return;
+            foreach (var c in Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(seed))["properties"].Select(p => p["coordinate"]))
+                ClientRuntime.AddInterior((float)c["x"], (float)c["y"], (float)c["z"]);
         }
 
         private void PumpClients() => ClientRuntime.Pump();

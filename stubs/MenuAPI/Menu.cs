@@ -39,7 +39,7 @@ namespace MenuAPI
 
         public string MenuSubtitle { get; set; }
 
-        private bool Visible { get; set; }
+        private bool Visible => MenuController.Open.TryGetValue(_player, out var open) && open == this;
 
         public event ItemSelectEvent OnItemSelect;
 
@@ -54,7 +54,6 @@ namespace MenuAPI
         public void OpenMenu()
         {
             MenuController.CloseAllMenus();
-            Visible = true;
             _player = Game.Player.ServerId;
             _resource = API.GetCurrentResourceName();
             MenuController.Open[_player] = this;
@@ -65,7 +64,6 @@ namespace MenuAPI
         public void CloseMenu()
         {
             if (!Visible) return;
-            Visible = false;
             MenuController.Open.Remove(_player);
             Debug.WriteLine($"menu closed: {MenuTitle}");
             OnMenuClose?.Invoke(this);
@@ -83,12 +81,8 @@ namespace MenuAPI
     {
         internal static readonly Dictionary<int, Menu> Open = new Dictionary<int, Menu>();
 
-        private static readonly List<Menu> _menus = new List<Menu>();
-
-        public static void AddMenu(Menu menu)
-        {
-            if (!_menus.Contains(menu)) _menus.Add(menu);
-        }
+        /// <summary>Nothing to keep here: an open menu is found by the player who opened it.</summary>
+        public static void AddMenu(Menu menu) { }
 
         public static void CloseAllMenus()
         {
@@ -99,7 +93,6 @@ namespace MenuAPI
         public static void Reset()
         {
             Open.Clear();
-            _menus.Clear();
         }
 
         /// <summary>The host's `ID menu N`: false when that player has no menu open.</summary>

@@ -1,6 +1,5 @@
 using System.Linq;
 using CadApi;
-using CitizenFX.Core;
 using Xunit;
 
 namespace Solvario.Tests.Client
@@ -134,8 +133,7 @@ namespace Solvario.Tests.Client
             Send("1 event PD:Client:ForceCashDisplayUpdate [75]", CashShown(75));
             Assert.Equal((650, 825), (Cash(1), Cash(3)));
 
-            var toServer = ClientRuntime.ToServer;
-            ClientRuntime.ToServer = (player, name, json) => { Host.Print($"[{player}] to server {name} {json}"); toServer(player, name, json); };
+            ShowEventsToServer();
             Send("1 event PD:Client:CB:ReturnCurrentCash [\"g1\",[]]", "[1] to server PD:Server:CB:Response [\"g1\",75.0]");
         }
 

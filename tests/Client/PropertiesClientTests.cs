@@ -1,6 +1,5 @@
 using System.Linq;
 using CadApi;
-using CitizenFX.Core;
 using Xunit;
 
 namespace Solvario.Tests.Client
@@ -65,8 +64,7 @@ namespace Solvario.Tests.Client
         [Fact]
         public void Preview_GoesInAsAPreviewer_AndLeavesToWhereThePedStood()
         {
-            var toServer = ClientRuntime.ToServer;
-            ClientRuntime.ToServer = (player, name, json) => { Host.Print($"[{player}] to server {name}"); toServer(player, name, json); };
+            ShowEventsToServer();
             Send("1 goto -773.6 311.9 85.7", "[1] marker VerticalCylinder (0,100,255) at -773.9 311.9 85.7");
             Menu(1, "0: Preview Eclipse Towers, Apt 31", "1: Buy Eclipse Towers, Apt 31");
             Send("1 menu 0", "[1] ipl loaded apa_v_mp_h_01_a");
