@@ -11,7 +11,7 @@ namespace Solvario.Fivem.Common.Client
     /// </summary>
     public static class Draw
     {
-        private const int SHOW_MS = 8000;
+        public const int SHOW_MS = 8000;
         private const int CARD_GAP_MS = 1000;
 
         private class Card

@@ -50,7 +50,7 @@ namespace Solvario.Fivem.Framework.Properties.Server
         /// Record that the current character entered the specified property instance.
         /// </summary>
         [EventHandler("PD:Server:Properties:EnterProperty")]
-        internal void OnEnterProperty([FromSource] Player plyr, string charPropertyJson)
+        internal async void OnEnterProperty([FromSource] Player plyr, string charPropertyJson)
         {
             if (string.IsNullOrEmpty(charPropertyJson))
             {
@@ -60,6 +60,16 @@ namespace Solvario.Fivem.Framework.Properties.Server
             var charProp = Json.Parse<CharacterProperty>(charPropertyJson);
 
             if (charProp == null)
+            {
+                return;
+            }
+
+            // Only the owner is recorded: the CAD must hold this ownership for one of the player's own
+            // characters, so a visitor let in or a record of another character's home is not.
+            var ownership = Json.Parse<CharacterProperty>(await ApiClient.PerformAsync($"property/ownerships/{charProp.CharacterPropertyId}", "GET"));
+            var user = Json.Parse<User>(await ApiClient.PerformAsync($"users/getWhitelistStateByIdentifier?steam={GetSteamId(plyr, false)}&discord={GetDiscordId(plyr, false)}", "GET"));
+
+            if (ownership?.CharacterId != charProp.CharacterId || user?.Characters?.Any(c => c.CharacterId == charProp.CharacterId) != true)
             {
                 return;
             }

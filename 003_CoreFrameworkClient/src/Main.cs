@@ -408,7 +408,7 @@ namespace Core.Framework.Client
                     {
                         userId = _currentUser.UserId,
                         deptId = int.Parse(deptId),
-                        dateOfBirth = DateTime.Parse(dob).ToUniversalTime().ToString("yyyy-MM-dd"),
+                        dateOfBirth = DateTime.Parse(dob).ToString("yyyy-MM-dd"),
                         firstName,
                         lastName,
                         gender,
@@ -473,7 +473,7 @@ namespace Core.Framework.Client
                     Stringify(new
                     {
                         deptId = deptIdInt,
-                        dateOfBirth = DateTime.Parse(dob).ToUniversalTime().ToString("yyyy-MM-dd"),
+                        dateOfBirth = DateTime.Parse(dob).ToString("yyyy-MM-dd"),
                         firstName,
                         lastName,
                         gender,
@@ -661,7 +661,7 @@ namespace Core.Framework.Client
 
         /// <summary>
         /// async void: callers continue at once. The whole move takes about 6 s, 3000 ms for the
-        /// switch-out plus 3000 ms to settle.
+        /// switch-out plus 3000 ms to switch back in and settle.
         /// </summary>
         internal async void CloudTeleport(Vector3 location)
         {
@@ -675,6 +675,7 @@ namespace Core.Framework.Client
             LocalPlayer.Character.Position = location;
             // Forces the interior room at the new position before gravity and collision come back.
             Function.Call(CitizenFX.Core.Native.Hash.FORCE_ROOM_FOR_PED, PlayerPedId());
+            SwitchInPlayer(PlayerPedId());
             await Delay(3000);
             // Restored in the reverse order of being disabled.
             LocalPlayer.Character.HasGravity = true;

@@ -53,8 +53,8 @@ namespace Solvario.Fivem.ShowId.Client
 		internal CharacterLicense _previousFakeCharacterLicense;
 
 		/// <summary>
-		/// One entry per LicenseType, rebuilt on every character change. It stays empty when the
-		/// character has no licenses, so indexing it then throws.
+		/// One entry per LicenseType the character holds, rebuilt on every character change.
+		/// Indexing a type the character does not hold throws.
 		/// </summary>
 		internal readonly Dictionary<LicenseType, License> _licenses = new Dictionary<LicenseType, License>();
 
@@ -94,6 +94,12 @@ namespace Solvario.Fivem.ShowId.Client
 		[Command("viewlastid")]
 		internal void OnShowLastId()
 		{
+			if (_lastLicense == null)
+			{
+				Screen.ShowNotification("~r~You have not been shown a license yet.", true);
+				return;
+			}
+
 			OnDisplayId(_lastLicense, _lastIdFake, _lastPlayer);
 		}
 
@@ -327,8 +333,9 @@ namespace Solvario.Fivem.ShowId.Client
 		{
 			License license = licenseObj.Parse<License>();
 
-			// The headshot is taken from this client's own ped, not the sender's.
-			string headShot = await GetHeadshot(ClientPed);
+			// The headshot is taken from the sender's ped; one who has left since is drawn with this
+			// client's own.
+			string headShot = await GetHeadshot(Players[srcHandle]?.Character ?? ClientPed);
 
 			Draw.Sprite("dg_mShared", "finish_appeal", 0, 0, 1280, 720, 0, new Draw.Colour(0, 0, 0, 200));
 
@@ -342,9 +349,9 @@ namespace Solvario.Fivem.ShowId.Client
 
 			Draw.Text("#DL57U7851", new Draw.Position(460, 430, 1), new Draw.Colour(0, 0, 0, 200), 0.7f);
 
-			// A fake card shows its expiry date, while a genuine one prints "NON-DRIVER" in that
+			// A card with an expiry date shows it, while one without prints "NON-DRIVER" in that
 			// spot.
-			Draw.Text(isFake ? $"EXP: {license.Expires?.ToShortDateString()}" : "NON-DRIVER", new Draw.Position(420, 145, 1), new Draw.Colour(0, 0, 0, 200), 0.6f);
+			Draw.Text(license.Expires != null ? $"EXP: {license.Expires?.ToShortDateString()}" : "NON-DRIVER", new Draw.Position(420, 145, 1), new Draw.Colour(0, 0, 0, 200), 0.6f);
 
 			Draw.Text($"CLASS: {license.Class}", new Draw.Position(420, 160, 1), new Draw.Colour(0, 0, 0, 200), 0.6f);
 
@@ -372,7 +379,7 @@ namespace Solvario.Fivem.ShowId.Client
 		{
 			Badge badge = badgeObj.Parse<Badge>();
 
-			string headShot = await GetHeadshot(ClientPed);
+			string headShot = await GetHeadshot(Players[sourceId]?.Character ?? ClientPed);
 
 			// DepartmentId 1..5 maps to the five entries in order. Any other id is out of the
 			// array's range.
@@ -402,12 +409,17 @@ namespace Solvario.Fivem.ShowId.Client
 		{
 			_character = character.Parse<Character>();
 			_licenses.Clear();
-			// _character.Licenses.FirstOrDefault() gives every license type the same dates.
+			// Each license type the character holds gets a card with that license's own dates.
 			if (_character.Licenses != null && _character.Licenses.Count > 0)
 			{
 				foreach (LicenseType type in Enum.GetValues(typeof(LicenseType)))
 				{
-					_licenses.Add(type, new License(type, _character, _character.Licenses.FirstOrDefault(), GetLicenseExtras(type)));
+					CharacterLicense held = _character.Licenses.FirstOrDefault(x => x.LicenseType == type.ToString());
+
+					if (held != null)
+					{
+						_licenses.Add(type, new License(type, _character, held, GetLicenseExtras(type)));
+					}
 				}
 			}
 			// A badge is cached only for ids 1..3, and _user may still be null at this point.
@@ -470,11 +482,17 @@ namespace Solvario.Fivem.ShowId.Client
 
 			string texture = API.GetPedheadshotTxdString(headShot);
 
-			// The headshot is unregistered right after its name is read, before the caller draws
-			// it.
-			API.UnregisterPedheadshot(headShot);
+			// The headshot is unregistered once the card that draws it has left the screen.
+			ReleaseHeadshot(headShot);
 
 			return texture;
+		}
+
+		internal async void ReleaseHeadshot(int headShot)
+		{
+			await Delay(Draw.SHOW_MS + 1000);
+
+			API.UnregisterPedheadshot(headShot);
 		}
 
 		internal LicenseExtras GetLicenseExtras(LicenseType licenseType)

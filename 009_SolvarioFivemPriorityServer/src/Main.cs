@@ -156,7 +156,7 @@ namespace Solvario.Fivem.Priority.Server
 
             Debug.WriteLine($"PRIORITY: {name} ({player.Handle}) transferred the ownership of the current priority.");
 
-            _priorityOwnerName = player.Name;
+            _priorityOwnerName = name;
             _priorityOwnerLicense = player.Identifiers["license"];
 
             _priorityForceEndAt = null;

@@ -227,6 +227,7 @@ namespace Solvario.Fivem.Framework.Properties.Client
 				// The menu can therefore only open when the ped is within 1.5 m, even though the
 				// prompt shows at 2 m.
 				_nearestAddress = _addresses
+					.Where(a => a.Coordinate != null)
 					.Where(a => Vector3.Distance(pedPos, new Vector3(a.Coordinate.X, a.Coordinate.Y, a.Coordinate.Z)) <= 1.5f)
 					.OrderBy(a => Vector3.Distance(pedPos, new Vector3(a.Coordinate.X, a.Coordinate.Y, a.Coordinate.Z)))
 					.FirstOrDefault();
@@ -518,7 +519,7 @@ namespace Solvario.Fivem.Framework.Properties.Client
 		internal async void EnterProperty(CharacterProperty charProperty, bool isPreview = false)
 		{
 			// Wait for a full fade-out so the teleport and interior load happen off-screen. If the
-			// coordinate is null after this, the method returns with the screen still faded out.
+			// coordinate is null after this, the method fades back in and returns.
 			API.DoScreenFadeOut(500);
 			while (!API.IsScreenFadedOut())
 			{
@@ -526,7 +527,11 @@ namespace Solvario.Fivem.Framework.Properties.Client
 			}
 
 			Property property = charProperty.Property;
-			if (property.Coordinate == null) return;
+			if (property.Coordinate == null)
+			{
+				Screen.Fading.FadeIn(500);
+				return;
+			}
 
 			var position = new Vector3(property.Coordinate.X, property.Coordinate.Y, property.Coordinate.Z);
 

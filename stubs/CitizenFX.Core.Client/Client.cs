@@ -271,7 +271,11 @@ namespace CitizenFX.Core.UI
 
         public static class Fading
         {
-            public static void FadeIn(int duration) => ClientRuntime.Me.FadedOutAt = long.MaxValue;
+            public static void FadeIn(int duration)
+            {
+                ClientRuntime.Me.FadedOutAt = long.MaxValue;
+                ClientRuntime.Print("screen fading in");
+            }
         }
     }
 }
@@ -290,7 +294,8 @@ namespace CitizenFX.Core.Native
 
     public static partial class API
     {
-        private static int _headshots;
+        private static readonly Dictionary<int, int> _headshots = new Dictionary<int, int>();
+        private static int _lastHeadshot;
 
         public static string GetCurrentResourceName() => Runtime.Current?.ResourceName;
 
@@ -329,7 +334,11 @@ namespace CitizenFX.Core.Native
 
         public static void StatSetFloat(uint stat, float value, bool save) { }
 
-        public static void DoScreenFadeOut(int duration) => ClientRuntime.Me.FadedOutAt = Runtime.Now + duration;
+        public static void DoScreenFadeOut(int duration)
+        {
+            ClientRuntime.Me.FadedOutAt = Runtime.Now + duration;
+            ClientRuntime.Print("screen fading out");
+        }
 
         public static bool IsScreenFadedOut() => Runtime.Now >= ClientRuntime.Me.FadedOutAt;
 
@@ -374,6 +383,8 @@ namespace CitizenFX.Core.Native
 
         public static void SwitchOutPlayer(int ped, int flags, int switchType) => ClientRuntime.Print("camera switched out to the clouds");
 
+        public static void SwitchInPlayer(int ped) => ClientRuntime.Print("camera switched back in");
+
         public static string GetResourceKvpString(string key) => ClientRuntime.Me.Kvp.TryGetValue(key, out var value) ? value : null;
 
         public static void SetResourceKvp(string key, string value) => ClientRuntime.Me.Kvp[key] = value;
@@ -385,7 +396,12 @@ namespace CitizenFX.Core.Native
         public static void AttachEntityToEntity(int entity, int to, int bone, float x, float y, float z, float rx, float ry, float rz, bool p9, bool softPinning, bool collision, bool isPed, int vertexIndex, bool fixedRot) =>
             ClientRuntime.Entities[entity].Position = ClientRuntime.Entities[to].Position;
 
-        public static int RegisterPedheadshot(int ped) => ++_headshots;
+        /// <summary>A headshot of a ped: its texture is drawn as "headshot of NAME" until it is unregistered.</summary>
+        public static int RegisterPedheadshot(int ped)
+        {
+            _headshots[++_lastHeadshot] = ped;
+            return _lastHeadshot;
+        }
 
         public static bool IsPedheadshotReady(int handle) => true;
 
@@ -393,10 +409,15 @@ namespace CitizenFX.Core.Native
 
         public static string GetPedheadshotTxdString(int handle) => $"headshot_{handle}";
 
-        public static void UnregisterPedheadshot(int handle) { }
+        public static void UnregisterPedheadshot(int handle) => _headshots.Remove(handle);
 
         public static void DrawSprite(string dict, string name, float x, float y, float width, float height, float heading, int r, int g, int b, int a) =>
-            ClientRuntime.Show($"sprite {dict}/{name} at {x:0.###},{y:0.###}");
+            ClientRuntime.Show($"sprite {(dict.StartsWith("headshot_") ? Headshot(int.Parse(dict.Substring(9))) : $"{dict}/{name}")} at {x:0.###},{y:0.###}");
+
+        private static string Headshot(int handle) =>
+            !_headshots.TryGetValue(handle, out var ped) ? "headshot released"
+            : ClientRuntime.Entities.TryGetValue(ped, out var e) && ClientRuntime.Clients.TryGetValue(e.Player, out var c) ? $"headshot of {c.Name}"
+            : $"headshot of ped {ped}";
 
         public static void SetTextScale(float scale, float size) { }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using CadApi;
 using Xunit;
@@ -44,18 +45,34 @@ namespace Solvario.Tests.Client
             Assert.False(Host.Saw(200, "CORE_HIDE_UI"));
             Send(SpawnAs(1, 3), "[1] camera switched out to the clouds");
             Host.WaitFor(6000, "[1] ped at 195.17 -933.77 30.69");
+            Host.WaitFor("[1] camera switched back in");
         }
 
         [Fact]
         public void CreateEditDelete_GoThroughTheCad()
         {
             Join(Jordan);
-            Send("1 nui createNewCharacter {\"firstName\":\"Nina\",\"lastName\":\"Park\",\"gender\":\"F\",\"money\":\"2000\",\"deptId\":\"4\",\"dob\":\"1990-05-06\"}",
-                "FRAMEWORK_SUCCESS_MESSAGE", "Character successfully saved");
-            var nina = CadServer.Data.Characters.Single(c => c.FirstName == "Nina");
-            Assert.Equal(2000, nina.CashOnHand);
-            Send($"1 nui editExistingChar {{\"firstName\":\"Nina\",\"lastName\":\"Parker\",\"gender\":\"F\",\"deptId\":\"4\",\"dob\":\"1990-05-06\",\"charid\":\"{nina.CharacterId}\"}}",
-                "CORE_SEND_CHARACTERS_AND_DATA", "Parker");
+            // A player ahead of UTC keeps the date of birth typed on the page.
+            var tz = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            Character nina;
+            try
+            {
+                Send("1 nui createNewCharacter {\"firstName\":\"Nina\",\"lastName\":\"Park\",\"gender\":\"F\",\"money\":\"2000\",\"deptId\":\"4\",\"dob\":\"1990-05-06\"}",
+                    "FRAMEWORK_SUCCESS_MESSAGE", "Character successfully saved");
+                nina = CadServer.Data.Characters.Single(c => c.FirstName == "Nina");
+                Assert.Equal(2000, nina.CashOnHand);
+                Assert.Equal(new DateTime(1990, 5, 6), nina.DateOfBirth);
+                Send($"1 nui editExistingChar {{\"firstName\":\"Nina\",\"lastName\":\"Parker\",\"gender\":\"F\",\"deptId\":\"4\",\"dob\":\"1990-05-07\",\"charid\":\"{nina.CharacterId}\"}}",
+                    "CORE_SEND_CHARACTERS_AND_DATA", "Parker");
+                Assert.Equal(new DateTime(1990, 5, 7), nina.DateOfBirth);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", tz);
+                TimeZoneInfo.ClearCachedData();
+            }
             Assert.Equal("Parker", nina.LastName);
             Send($"1 nui deleteCharacter {{\"charid\":\"{nina.CharacterId}\"}}", "Character successfully deleted");
             Host.WaitUntil(_ => CadServer.Data.Characters.All(c => c.FirstName != "Nina"), 3000, "deleted");

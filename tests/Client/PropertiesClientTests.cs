@@ -121,6 +121,7 @@ namespace Solvario.Tests.Client
             Host.WaitFor("[1] ped at " + Apt28);
             Host.WaitFor("[1] player 2 visible");
             Host.WaitFor("[2] player 1 visible");
+            Send("1 event PD:Client:Properties:EnterProperty [\"{\\\"CharacterPropertyId\\\":1,\\\"Property\\\":{\\\"PropertyId\\\":1}}\"]", "[1] screen fading in");
         }
 
         [Fact]

@@ -19,7 +19,8 @@ namespace Solvario.Tests.Client
             Send("1 /showid", "[1] notification: ~o~Drivers License\nName: Mike Harris");
             Host.WaitFor("[2] text DRIVERS LICENSE");
             Host.WaitFor("[2] text Mike Harris");
-            Host.WaitFor("[2] text NON-DRIVER");
+            Host.WaitFor("[2] text EXP: 06/01/2027");
+            Host.WaitFor("[2] sprite headshot of Alex");
             Host.WaitFor("[2] text DOB: 04/12/1988");
             Host.WaitFor("[2] text CLASS: C");
             Host.WaitFor("[2] text ISS: 06/01/2019");
@@ -56,6 +57,7 @@ namespace Solvario.Tests.Client
             Host.WaitFor("[2] text 1A-12");
             Host.WaitFor("[2] text 1 at");
             Host.WaitFor("[2] sprite cw3_pdm/badges");
+            Host.WaitFor("[2] sprite headshot of Alex");
             Send("2 /showbadge", "[2] notification: ~r~You do not have a Badge.");
         }
 

@@ -20,7 +20,7 @@ namespace Solvario.Tests.Server
         [Fact]
         public async Task PropertyService_ReadsAndWritesOwnerships()
         {
-            Assert.Equal(3, (await PropertyService.GetPropertyAddresses()).Count);
+            Assert.Equal(4, (await PropertyService.GetPropertyAddresses()).Count);
             Assert.Equal(4, (await PropertyService.GetProperties()).Count);
             Assert.Equal("Lisa", (await PropertyService.GetOwnershipsByAddress(1)).Single().Character.FirstName);
             var bought = await PropertyService.CreatePropertyOwnership("{\"characterId\":1,\"propertyId\":3}");

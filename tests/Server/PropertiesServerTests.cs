@@ -11,6 +11,7 @@ namespace Solvario.Tests.Server
             Connect(Alex);
             Connect(Jordan);
             Send("2 sevent PD:Server:Properties:EnterProperty " + Home);
+            Send("wait 300");
         }
 
         [Fact]
@@ -31,6 +32,9 @@ namespace Solvario.Tests.Server
             Send("1 sevent PD:Server:Properties:RequestEntry [1]", "[1] event PD:Client:Properties:EntryRequestResult [false,\"The owner is not home");
             Send("2 sevent PD:Server:Properties:ExitProperty");
             Send("1 sevent PD:Server:Properties:RequestEntry [3]", "[1] event PD:Client:Properties:EntryRequestResult [false,");
+            Send("1 sevent PD:Server:Properties:EnterProperty " + Home);
+            Send("wait 300");
+            Send("1 sevent PD:Server:Properties:RequestEntry [3]", "[1] event PD:Client:Properties:EntryRequestResult [false,\"The owner is not home");
         }
 
         [Fact]
@@ -40,6 +44,7 @@ namespace Solvario.Tests.Server
             Send("2 sevent PD:Server:Properties:ExitProperty");
             Send("2 sevent PD:Server:Properties:RespondToKnock [1, true]", "[1] event PD:Client:Properties:KnockResponseError [\"The building elevator is down");
             Send("2 sevent PD:Server:Properties:EnterProperty [\"{\\\"CharacterPropertyId\\\":1,\\\"CharacterId\\\":3}\"]");
+            Send("wait 300");
             Send("1 sevent PD:Server:Properties:RequestEntry [3]", "[2] event PD:Client:Properties:KnockReceived");
             Send("2 sevent PD:Server:Properties:RespondToKnock [1, true]", "[1] event PD:Client:Properties:KnockResponseError [\"The property owner is currently sleeping");
             Send("1 sevent PD:Server:Properties:RespondToKnock [2, true]");
