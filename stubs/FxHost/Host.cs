@@ -125,6 +125,15 @@ namespace FxHost
             }
         }
 
+        /// <summary>Like WaitFor, but also looks at what was printed before the last Send (a blip put up once).</summary>
+        public string WaitForSinceStart(params string[] texts)
+        {
+            int from;
+            lock (_lines) (from, _searchFrom) = (_searchFrom, 0);
+            try { return WaitFor(texts); }
+            finally { lock (_lines) _searchFrom = from; }
+        }
+
         /// <summary>Whether a line printed since the last Send, after waiting a little, contains all the texts.</summary>
         public bool Saw(int waitMs, params string[] texts)
         {

@@ -43,7 +43,7 @@ namespace Solvario.Tests.Client
         public void Blips_ForEveryAddress_TheOwnedOneMarked_AndMarkersNear()
         {
             Host.WaitFor("[2] blip Owned Property (Blue, Safehouse) at " + Address1);
-            Host.WaitFor("[2] blip Property (White, 350) at -773.9 311.9 85.7");
+            Host.WaitForSinceStart("[2] blip Property (White, 350) at -773.9 311.9 85.7");
             Host.WaitFor("[2] marker VerticalCylinder (0,255,0) at " + Address1);
             Send("1 goto -773.9 311.9 80", "[1] marker VerticalCylinder (0,100,255) at -773.9 311.9 85.7");
             Assert.False(Host.Saw(300, "[1] marker VerticalCylinder (0,100,255) at " + Address1));
