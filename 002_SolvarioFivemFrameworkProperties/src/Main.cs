@@ -18,7 +18,7 @@ namespace Solvario.Fivem.Framework.Properties.Server
         /// and pending visit requests, so we don't have ghost players in those instances.
         /// </summary>
         [EventHandler("playerDropped")]
-        internal void OnPlayerDropped([FromSource] Player plyr, string r)
+        internal void OnPlayerDropped([FromSource] Player plyr, string reason)
         {
             int plyrId = int.Parse(plyr.Handle);
 
@@ -100,7 +100,7 @@ namespace Solvario.Fivem.Framework.Properties.Server
         /// and if so, request them to respond to the knock.
         /// </summary>
         [EventHandler("PD:Server:Properties:RequestEntry")]
-        internal void onRequestEntry([FromSource] Player visitor, int targetCharacterId)
+        internal void OnRequestEntry([FromSource] Player visitor, int targetCharacterId)
         {
             int visitorId = int.Parse(visitor.Handle);
 
@@ -133,7 +133,7 @@ namespace Solvario.Fivem.Framework.Properties.Server
         /// Player accepts or denies a knock at their door.
         /// </summary>
         [EventHandler("PD:Server:Properties:RespondToKnock")]
-        internal void OnresponseToKnock([FromSource] Player owner, int visitorServerId, bool accepted)
+        internal void OnRespondToKnock([FromSource] Player owner, int visitorServerId, bool accepted)
         {
             int ownerServerId = int.Parse(owner.Handle);
 

@@ -140,8 +140,7 @@ namespace Core.Framework.Client
             {
                 try
                 {
-                    User user = Parse<User>(userJson);
-                    _currentUser = user;
+                    _currentUser = Parse<User>(userJson);
                     _currentSettings = LoadSettings();
 
                     // Other scripts receive the raw user JSON before the screen opens.
@@ -256,15 +255,15 @@ namespace Core.Framework.Client
 
             // A missing or non-numeric ownership id becomes 0, which the branch below treats as
             // "no property".
-            var characterAsInt = int.TryParse(ownershipId, out var parsedOwnershipId) ? parsedOwnershipId : 0;
+            var ownershipIdInt = int.TryParse(ownershipId, out var parsedOwnershipId) ? parsedOwnershipId : 0;
 
             var xPos = data.GetValue("xPos", "0.0");
             var yPos = data.GetValue("yPos", "0.0");
             var zPos = data.GetValue("zPos", "0.0");
 
-            var xPosInt = float.Parse(xPos);
-            var yPosInt = float.Parse(yPos);
-            var zPosInt = float.Parse(zPos);
+            var xPosFloat = float.Parse(xPos);
+            var yPosFloat = float.Parse(yPos);
+            var zPosFloat = float.Parse(zPos);
 
             if (!string.IsNullOrWhiteSpace(json))
             {
@@ -317,14 +316,14 @@ namespace Core.Framework.Client
 
                 // A non-zero ownership id takes precedence over coordinates: the player enters
                 // that property and the x/y/z values are ignored.
-                if (!string.IsNullOrWhiteSpace(ownershipId) && (characterAsInt != 0))
+                if (!string.IsNullOrWhiteSpace(ownershipId) && (ownershipIdInt != 0))
                 {
                     Action<string> ownershipCallback = (propertyJson) =>
                     {
                         TriggerEvent("PD:Client:Properties:EnterProperty", propertyJson);
                     };
 
-                    TriggerServerCallback("PD:Client:Framework:GetOwnershipById", ownershipCallback, characterAsInt);
+                    TriggerServerCallback("PD:Client:Framework:GetOwnershipById", ownershipCallback, ownershipIdInt);
                 }
                 else
                 {
@@ -332,7 +331,7 @@ namespace Core.Framework.Client
                     && !string.IsNullOrWhiteSpace(yPos)
                     && !string.IsNullOrWhiteSpace(zPos))
                     {
-                        var vector = new CitizenFX.Core.Vector3(xPosInt, yPosInt, zPosInt);
+                        var vector = new CitizenFX.Core.Vector3(xPosFloat, yPosFloat, zPosFloat);
                         // Coordinates of 0,0,0, which are also the defaults when the screen omits
                         // them, mean "no spawn point", and the player stays where they are.
                         if (!vector.IsZero)
@@ -499,7 +498,7 @@ namespace Core.Framework.Client
                 // is unchanged.
                 TriggerServerEvent("PD:Client:Framework:DeleteCharacter", characterIdInt);
                 Character foundChar = _currentUser.Characters.FirstOrDefault(c => c.CharacterId == characterIdInt);
-                bool operationSuccess = _currentUser.Characters.Remove(foundChar);
+                _currentUser.Characters.Remove(foundChar);
                 OpenNUI();
                 SendNuiMessage(Stringify(new { type = "FRAMEWORK_SUCCESS_MESSAGE", message = "Character successfully deleted" }));
 
@@ -691,7 +690,7 @@ namespace Core.Framework.Client
             // body is passed on as a dictionary.
             EventHandlers[$"__cfx_nui:{msg}"] += new Action<ExpandoObject, CallbackDelegate>((body, resultCallback) =>
             {
-                var _ = callback((IDictionary<string, object>)body, resultCallback);
+                var _ = callback(body, resultCallback);
             });
         }
 

@@ -87,7 +87,7 @@ namespace Solvario.Fivem.ShowId.Server
         }
 
         [EventHandler("PD:Server:ShowId:DisplayBadge")]
-        internal void OnDisplayId([FromSource] Player player, int handle, string badgeObj)
+        internal void OnDisplayBadge([FromSource] Player player, int handle, string badgeObj)
         {
             var target = Players[handle];
             if (target != null)

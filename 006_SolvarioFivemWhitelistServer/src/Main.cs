@@ -31,8 +31,8 @@ namespace Solvario.Fivem.Whitelist.Server
 #pragma warning disable CS4014
             // Registers this resource's join handler with the connectqueue resource, which calls
             // OnPlayerJoin for each connecting player.
-            dynamic esxq = Exports["connectqueue"].GetQueueExports();
-            esxq.OnJoin("", new Action<int, CallbackDelegate>(OnPlayerJoin), _resourceName);
+            dynamic queueExports = Exports["connectqueue"].GetQueueExports();
+            queueExports.OnJoin("", new Action<int, CallbackDelegate>(OnPlayerJoin), _resourceName);
 #pragma warning restore CS4014
         }
 

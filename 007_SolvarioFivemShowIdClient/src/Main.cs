@@ -116,13 +116,13 @@ namespace Solvario.Fivem.ShowId.Client
 		{
 			LicenseType license = LicenseType.DRIVERS;
 
-			Player sourcePlayer;
+			Player recipientPlayer;
 
 			// A handle of 0 means no recipient was given, so the nearest eligible player is picked
 			// instead.
 			if (recipientHandle == 0)
 			{
-				sourcePlayer = Players.Where(p =>
+				recipientPlayer = Players.Where(p =>
 				{
 					if (p != null)
 					{
@@ -146,10 +146,10 @@ namespace Solvario.Fivem.ShowId.Client
 			}
 			else
 			{
-				sourcePlayer = Players[recipientHandle];
+				recipientPlayer = Players[recipientHandle];
 			}
 
-			if (sourcePlayer == null)
+			if (recipientPlayer == null)
 			{
 				Screen.ShowNotification("~r~No one found to show your license to.", true);
 				return;
@@ -173,7 +173,7 @@ namespace Solvario.Fivem.ShowId.Client
 				PassWallet();
 
 				// The final flag tells the receiver the card is genuine.
-				TriggerServerEvent("PD:Server:ShowId:Display", sourcePlayer.ServerId, _licenses[license].Stringify(), false);
+				TriggerServerEvent("PD:Server:ShowId:Display", recipientPlayer.ServerId, _licenses[license].Stringify(), false);
 			}
 			else
 			{
@@ -184,11 +184,11 @@ namespace Solvario.Fivem.ShowId.Client
 		[EventHandler("PD:Client:ShowId:DisplayFake")]
 		internal void OnShowFakeId(int recipientHandle)
 		{
-			Player sourcePlayer;
+			Player recipientPlayer;
 
 			if (recipientHandle == 0)
 			{
-				sourcePlayer = Players.Where(p =>
+				recipientPlayer = Players.Where(p =>
 				{
 					if (p != null)
 					{
@@ -208,10 +208,10 @@ namespace Solvario.Fivem.ShowId.Client
 			}
 			else
 			{
-				sourcePlayer = Players[recipientHandle];
+				recipientPlayer = Players[recipientHandle];
 			}
 
-			if (sourcePlayer != null)
+			if (recipientPlayer != null)
 			{
 				if (_character != null)
 				{
@@ -246,7 +246,7 @@ namespace Solvario.Fivem.ShowId.Client
 						PassWallet();
 
 						TriggerServerEvent("PD:Server:ShowId:Display",
-											sourcePlayer.ServerId,
+											recipientPlayer.ServerId,
 											new License(LicenseType.DRIVERS, _previousFakeCharacter, _previousFakeCharacterLicense, GetLicenseExtras(LicenseType.DRIVERS)).Stringify(),
 											true);
 					}
@@ -269,11 +269,11 @@ namespace Solvario.Fivem.ShowId.Client
 		[EventHandler("PD:Client:ShowId:DisplayBadge")]
 		internal void OnShowBadge(int recipientHandle)
 		{
-			Player sourcePlayer;
+			Player recipientPlayer;
 
 			if (recipientHandle == 0)
 			{
-				sourcePlayer = Players.Where(p =>
+				recipientPlayer = Players.Where(p =>
 				{
 					if (p != null)
 					{
@@ -293,10 +293,10 @@ namespace Solvario.Fivem.ShowId.Client
 			}
 			else
 			{
-				sourcePlayer = Players[recipientHandle];
+				recipientPlayer = Players[recipientHandle];
 			}
 
-			if (sourcePlayer == null)
+			if (recipientPlayer == null)
 			{
 				Screen.ShowNotification("~r~No one found to show your badge to.", true);
 			}
@@ -321,7 +321,7 @@ namespace Solvario.Fivem.ShowId.Client
 
 				PassWallet();
 
-				TriggerServerEvent("PD:Server:ShowId:DisplayBadge", sourcePlayer.ServerId, badge.Stringify(), false);
+				TriggerServerEvent("PD:Server:ShowId:DisplayBadge", recipientPlayer.ServerId, badge.Stringify(), false);
 			}
 		}
 

@@ -183,7 +183,7 @@ namespace Core.Economy.Client
                 API.SetNuiFocus(true, true);
             }
 
-            TriggerServerCallback("PD:Server:CB:GetCharactersBankAccounts", (Delegate)(Action<string>)GetBankAccounts,
+            TriggerServerCallback("PD:Server:CB:GetCharactersBankAccounts", (Action<string>)GetBankAccounts,
                 _currentCharacter.CharacterId);
         }
 
@@ -280,7 +280,7 @@ namespace Core.Economy.Client
 
             EventHandlers["__cfx_nui:" + msg] += new Action<ExpandoObject, CallbackDelegate>((body, resultCallback) =>
             {
-                var _unused = callback((IDictionary<string, object>)body, resultCallback);
+                var _unused = callback(body, resultCallback);
             });
         }
 
@@ -353,7 +353,7 @@ namespace Core.Economy.Client
                     startingBalance = initialDeposit
                 };
 
-                TriggerServerCallback("PD:Server:CB:CreateBankAccount", (Delegate)(Action<string>)CreateAccountFinished, createReqObj.Stringify());
+                TriggerServerCallback("PD:Server:CB:CreateBankAccount", (Action<string>)CreateAccountFinished, createReqObj.Stringify());
                 result("ok");
             }
             
@@ -414,7 +414,7 @@ namespace Core.Economy.Client
                     accountName = newAccountName
                 };
 
-                TriggerServerCallback("PD:Server:CB:UpdateBankAccount", (Delegate)(Action<string>)RenameAccountToResult, accountId, updateReqObj.Stringify());
+                TriggerServerCallback("PD:Server:CB:UpdateBankAccount", (Action<string>)RenameAccountToResult, accountId, updateReqObj.Stringify());
 
                 result("ok");
             }
@@ -522,7 +522,7 @@ namespace Core.Economy.Client
                         }
                     }
 
-                    TriggerServerCallback("PD:CB:Server:ModifyBankAccountBalance", (Delegate) (Action<double?>)UpdateCharacterBankBalance,
+                    TriggerServerCallback("PD:CB:Server:ModifyBankAccountBalance", (Action<double?>)UpdateCharacterBankBalance,
                         accountId, -amount);
 
                     result("ok");
@@ -582,7 +582,7 @@ namespace Core.Economy.Client
                         }
                     }
 
-                    TriggerServerCallback("PD:CB:Server:ModifyBankAccountBalance", (Delegate)(Action<double?>)UpdateCashAndBankBalance, accountId, amount);
+                    TriggerServerCallback("PD:CB:Server:ModifyBankAccountBalance", (Action<double?>)UpdateCashAndBankBalance, accountId, amount);
 
                     result("ok");
                 }
@@ -618,7 +618,7 @@ namespace Core.Economy.Client
                 }
             }
 
-            TriggerServerCallback("PD:Server:CB:UpdateCharacterCash", (Delegate)(Action<double?>)UpdateLocalCash, _currentCharacter.CharacterId, modifierAmount);
+            TriggerServerCallback("PD:Server:CB:UpdateCharacterCash", (Action<double?>)UpdateLocalCash, _currentCharacter.CharacterId, modifierAmount);
         }
     }
 }

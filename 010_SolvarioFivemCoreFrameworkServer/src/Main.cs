@@ -29,7 +29,7 @@ namespace Solvario.Fivem.Core.Framework.Server
         [EventHandler("PD:Server:Framework:GetUserFromId")]
         internal async void OnGetUserFromId([FromSource] Player player, string guid, List<object> args)
         {
-            await Answer(player, guid, async () => Json.Stringify(await UserService.GetUserFromLicense(GetSteamId(player, false), GetDiscordId(player, false))));
+            await Answer(player, guid, async () => Json.Stringify(await UserService.GetUserFromIdentifiers(GetSteamId(player, false), GetDiscordId(player, false))));
         }
 
         [EventHandler("PD:Client:Framework:CreateCharacter")]

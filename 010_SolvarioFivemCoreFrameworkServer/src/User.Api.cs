@@ -11,7 +11,7 @@ namespace Solvario.Fivem.Core.Framework.Server.Api
     /// </summary>
     public static class UserService
     {
-        public static async Task<User> GetUserFromLicense(string steam, string discord)
+        public static async Task<User> GetUserFromIdentifiers(string steam, string discord)
         {
             // Both identifiers are concatenated without escaping, so characters such as '&' or '#'
             // would change the query.
@@ -20,8 +20,7 @@ namespace Solvario.Fivem.Core.Framework.Server.Api
             // A blank response means no user; parse errors propagate.
             if (!String.IsNullOrWhiteSpace(responseData))
             {
-                var user = Json.Parse<User>(responseData);
-                return user;
+                return Json.Parse<User>(responseData);
             }
 
             return null;

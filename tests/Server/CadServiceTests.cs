@@ -10,11 +10,11 @@ namespace Solvario.Tests.Server
         [Fact]
         public async Task UserService_FindsBySteamOrDiscord()
         {
-            var user = await UserService.GetUserFromLicense("", "300000000000000001");
+            var user = await UserService.GetUserFromIdentifiers("", "300000000000000001");
             Assert.Equal("Alex Carter", user.Name);
             Assert.Equal(120, user.GetRankForDepartment(1).Salary);
             Assert.Equal("CIV", user.Characters.Single(c => c.CharacterId == 2).Department.ShortName);
-            Assert.Null(await UserService.GetUserFromLicense("nobody", ""));
+            Assert.Null(await UserService.GetUserFromIdentifiers("nobody", ""));
         }
 
         [Fact]
